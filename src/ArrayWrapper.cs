@@ -18,6 +18,7 @@ namespace MongoDB.Emitter
         private readonly List<object> _MongoArray = new List<object>();
 
         internal ArrayWrapper(WrapperFactory wrapperFactory) : base(wrapperFactory) { }
+        internal ArrayWrapper(WrapperFactory wrapperFactory, List<object> mongoArray) : base(wrapperFactory) { _MongoArray = mongoArray; }
 
         public static bool operator ==(ArrayWrapper<T> r, ArrayWrapper<T> l) { return r._MongoArray == l._MongoArray; }
         public static bool operator !=(ArrayWrapper<T> r, ArrayWrapper<T> l) { return r._MongoArray != l._MongoArray; }

@@ -36,6 +36,9 @@ namespace MongoDB.Emitter
             // If we haven't create enum for this property or we need to refresh it then retrieve the collection and add it to our ArrayWrapper<T>.
             if (!(propertyValue is IEnumerable)) throw new InvalidCastException("Can not convert " + propertyName + " to an ArrayWrapper");
 
+            // A stored list is shown as it is, so every wrapper over this document shares it.
+            if (propertyValue is List<object>) return new ArrayWrapper<T>(WrapperFactory, (List<object>)propertyValue);
+
             IEnumerable values;
 
             // A Document used as an array holds its elements under index-number keys. The keys are

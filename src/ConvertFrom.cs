@@ -1,0 +1,4 @@
+namespace MongoDB.Emitter
+{
+    public delegate object ConvertFrom<T>(WrapperConverter me, T from);
+}

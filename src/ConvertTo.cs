@@ -1,0 +1,4 @@
+namespace MongoDB.Emitter
+{
+    public delegate T ConvertTo<T>(WrapperConverter me, object to);
+}

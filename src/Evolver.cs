@@ -1,0 +1,7 @@
+using System;
+using MongoDB.Driver;
+
+namespace MongoDB.Emitter
+{
+    public delegate void Evolver(Type interfaceType, Document document);
+}

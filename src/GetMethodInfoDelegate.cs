@@ -1,0 +1,7 @@
+using System;
+using System.Reflection;
+
+namespace MongoDB.Emitter
+{
+    public delegate MethodInfo GetMethodInfoDelegate(Type type);
+}

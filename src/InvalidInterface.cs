@@ -1,0 +1,11 @@
+using System;
+
+namespace MongoDB.Emitter
+{
+    public class InvalidInterface : Exception
+    {
+        public InvalidInterface(string message, Type type) : base(type.FullName + ": " + message)
+        {
+        }
+    }
+}
