@@ -581,7 +581,9 @@ namespace MongoDB.Emitter {
                     }
                     if (success) {
                         CreateTypeFor(interfaceType);
-                        constructorInfo = InterfaceImplementations[interfaceType];
+                        lock (InterfaceImplementations) {
+                            constructorInfo = InterfaceImplementations[interfaceType];
+                        }
                     }
                 } finally {
                     Monitor.Exit(interfaceType);
@@ -676,7 +678,9 @@ namespace MongoDB.Emitter {
             var createdType = typeBuilder.CreateType();
             // The constructor is cached only after CreateType succeeds. If an exception is thrown
             // earlier, the next call will try to generate the class again.
-            InterfaceImplementations[type] = createdType.GetConstructor(ConstructorArgTypes);
+            lock (InterfaceImplementations) {
+                InterfaceImplementations[type] = createdType.GetConstructor(ConstructorArgTypes);
+            }
         }
 
         private static void AddMethodsAndPropertiesToList(HashSet<MethodInfo> methods, HashSet<PropertyInfo> properties, Type type) {

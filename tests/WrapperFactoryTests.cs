@@ -377,6 +377,8 @@ namespace MongoDB.Emitter.Tests
             Assert.Equal(first, second);
             Assert.Equal(first.GetHashCode(), second.GetHashCode());
             Assert.True(first != (DocumentWrapper)(object)Factory.New<IAddress>());
+            Assert.False(first == null);
+            Assert.True(first != null);
 
             var person = Factory.New<IPerson>();
             person.Numbers = Factory.NewArrayWrapper<int>();
@@ -384,6 +386,8 @@ namespace MongoDB.Emitter.Tests
             Assert.True(person.Numbers == other.Numbers);
             Assert.Equal(person.Numbers, other.Numbers);
             Assert.Equal(person.Numbers.GetHashCode(), other.Numbers.GetHashCode());
+            Assert.False(person.Numbers == null);
+            Assert.True(person.Numbers != null);
         }
     }
 }
