@@ -21,7 +21,7 @@ namespace MongoDB.Emitter
         internal ArrayWrapper(WrapperFactory wrapperFactory, List<object> mongoArray) : base(wrapperFactory) { _MongoArray = mongoArray; }
 
         public static bool operator ==(ArrayWrapper<T> r, ArrayWrapper<T> l) { return null == (object)r || null == (object)l ? (object)r == (object)l : r._MongoArray == l._MongoArray; }
-        public static bool operator !=(ArrayWrapper<T> r, ArrayWrapper<T> l) { return null == (object)r || null == (object)l ? (object)r != (object)l : r._MongoArray != l._MongoArray; }
+        public static bool operator !=(ArrayWrapper<T> r, ArrayWrapper<T> l) { return !(r == l); }
 
         public override bool Equals(object obj)
         {

@@ -115,6 +115,6 @@ namespace MongoDB.Emitter
         public override string ToString() { return _Document.ToString(); }
 
         public static bool operator ==(DocumentWrapper r, DocumentWrapper l) { return null == (object)r || null == (object)l ? (object)r == (object)l : r._Document == l._Document; }
-        public static bool operator !=(DocumentWrapper r, DocumentWrapper l) { return null == (object)r || null == (object)l ? (object)r != (object)l : r._Document != l._Document; }
+        public static bool operator !=(DocumentWrapper r, DocumentWrapper l) { return !(r == l); }
     }
 }
