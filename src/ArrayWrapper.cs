@@ -20,8 +20,8 @@ namespace MongoDB.Emitter
         internal ArrayWrapper(WrapperFactory wrapperFactory) : base(wrapperFactory) { }
         internal ArrayWrapper(WrapperFactory wrapperFactory, List<object> mongoArray) : base(wrapperFactory) { _MongoArray = mongoArray; }
 
-        public static bool operator ==(ArrayWrapper<T> r, ArrayWrapper<T> l) { return null == (object)r || null == (object)l ? (object)r == (object)l : r._MongoArray == l._MongoArray; }
-        public static bool operator !=(ArrayWrapper<T> r, ArrayWrapper<T> l) { return !(r == l); }
+        public static bool operator ==(ArrayWrapper<T> left, ArrayWrapper<T> right) { return null == (object)left || null == (object)right ? (object)left == (object)right : left._MongoArray == right._MongoArray; }
+        public static bool operator !=(ArrayWrapper<T> left, ArrayWrapper<T> right) { return !(left == right); }
 
         public override bool Equals(object obj)
         {

@@ -114,7 +114,7 @@ namespace MongoDB.Emitter
 
         public override string ToString() { return _Document.ToString(); }
 
-        public static bool operator ==(DocumentWrapper r, DocumentWrapper l) { return null == (object)r || null == (object)l ? (object)r == (object)l : r._Document == l._Document; }
-        public static bool operator !=(DocumentWrapper r, DocumentWrapper l) { return !(r == l); }
+        public static bool operator ==(DocumentWrapper left, DocumentWrapper right) { return null == (object)left || null == (object)right ? (object)left == (object)right : left._Document == right._Document; }
+        public static bool operator !=(DocumentWrapper left, DocumentWrapper right) { return !(left == right); }
     }
 }

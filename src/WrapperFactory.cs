@@ -560,16 +560,16 @@ namespace MongoDB.Emitter {
             if (_Deciders.TryGetValue(interfaceType, out decider)) interfaceType = decider(interfaceType, document);
 
             ConstructorInfo constructorInfo = null;
-            bool success = false;
+            bool mustGenerate = false;
             lock (InterfaceImplementations) {
-                success = !InterfaceImplementations.TryGetValue(interfaceType, out constructorInfo);
+                mustGenerate = !InterfaceImplementations.TryGetValue(interfaceType, out constructorInfo);
             }
             
             // This is a double-checked creation. The first lookup is cheap and holds the
             // dictionary lock only briefly. Generation then runs under a monitor on the interface
             // type itself, so only one thread emits a class for a given interface, while different
             // interfaces can be generated in parallel.
-            if (success) {
+            if (mustGenerate) {
                 // Generate this type creator
                 if (!Monitor.TryEnter(interfaceType, TypeLockTimeout)) throw new DeadlockException(interfaceType);
                 try {
@@ -577,9 +577,9 @@ namespace MongoDB.Emitter {
                     // have finished generating the class while this one waited. Without it the
                     // same interface would be emitted twice.
                     lock (InterfaceImplementations) {
-                        success = !InterfaceImplementations.TryGetValue(interfaceType, out constructorInfo);
+                        mustGenerate = !InterfaceImplementations.TryGetValue(interfaceType, out constructorInfo);
                     }
-                    if (success) {
+                    if (mustGenerate) {
                         CreateTypeFor(interfaceType);
                         lock (InterfaceImplementations) {
                             constructorInfo = InterfaceImplementations[interfaceType];
@@ -652,7 +652,7 @@ namespace MongoDB.Emitter {
                 // bool named "X_IsPresent" reports and controls whether key "X" exists in the
                 // document.
                 if (typeof(bool) == propertyType && property.Name.EndsWith("_IsPresent")) {
-                    GenerateProperyPresenceAccessor(typeBuilder, property, getMethod, setMethod);
+                    GeneratePropertyPresenceAccessor(typeBuilder, property, getMethod, setMethod);
                 } else if (ConversionFromDelegates.ContainsKey(propertyType)) {
                     GenerateSimpleProperty(typeBuilder, property, getMethod, setMethod);
                 } else if (propertyType.IsInterface && new List<Type>(propertyType.GetInterfaces()).Contains(typeof(IDocumentWrapper))) {
@@ -692,10 +692,10 @@ namespace MongoDB.Emitter {
             }
         }
 
-        private void GenerateProperyPresenceAccessor(TypeBuilder typeBuilder, PropertyInfo pi, MethodInfo getMethod, MethodInfo setMethod) {
+        private void GeneratePropertyPresenceAccessor(TypeBuilder typeBuilder, PropertyInfo pi, MethodInfo getMethod, MethodInfo setMethod) {
             // The presence suffix is stripped to get the document key. For example,
             // "Name_IsPresent" (14 characters) minus "_IsPresent" (10 characters) gives "Name".
-            var paramName = pi.Name.Substring(0, pi.Name.Length - "_IsPresent".Length);
+            var propertyName = pi.Name.Substring(0, pi.Name.Length - "_IsPresent".Length);
             
             // FamANDAssem (2) OR Family (4) equals 6, which is the Public access value. Combined
             // with Virtual, this makes the method usable as the interface implementation.
@@ -703,7 +703,7 @@ namespace MongoDB.Emitter {
             var getIl = generatedGetMethod.GetILGenerator();
             getIl.Emit(OpCodes.Ldarg_0);
             getIl.Emit(OpCodes.Ldfld, DocumentField);
-            getIl.Emit(OpCodes.Ldstr, paramName);
+            getIl.Emit(OpCodes.Ldstr, propertyName);
             getIl.Emit(OpCodes.Callvirt, DocumentContainsMethod);
             getIl.Emit(OpCodes.Ret);
             typeBuilder.DefineMethodOverride(generatedGetMethod, getMethod);
@@ -712,7 +712,7 @@ namespace MongoDB.Emitter {
             var setIl = generatedSetMethod.GetILGenerator();
             setIl.Emit(OpCodes.Ldarg_0);
             setIl.Emit(OpCodes.Ldarg_1);
-            setIl.Emit(OpCodes.Ldstr, paramName);
+            setIl.Emit(OpCodes.Ldstr, propertyName);
             // SetContains receives the bool and the key name. The Document only reads the key and
             // never converts a value.
             setIl.Emit(OpCodes.Call, SetContainsMethod);
