@@ -697,9 +697,8 @@ namespace MongoDB.Emitter {
             // "Name_IsPresent" (14 characters) minus "_IsPresent" (10 characters) gives "Name".
             var propertyName = pi.Name.Substring(0, pi.Name.Length - "_IsPresent".Length);
             
-            // FamANDAssem (2) OR Family (4) equals 6, which is the Public access value. Combined
-            // with Virtual, this makes the method usable as the interface implementation.
-            var generatedGetMethod = typeBuilder.DefineMethod(getMethod.Name, MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual, pi.PropertyType, Type.EmptyTypes);
+            // Public and Virtual make the method usable as the interface implementation.
+            var generatedGetMethod = typeBuilder.DefineMethod(getMethod.Name, MethodAttributes.Public | MethodAttributes.Virtual, pi.PropertyType, Type.EmptyTypes);
             var getIl = generatedGetMethod.GetILGenerator();
             getIl.Emit(OpCodes.Ldarg_0);
             getIl.Emit(OpCodes.Ldfld, DocumentField);
@@ -708,7 +707,7 @@ namespace MongoDB.Emitter {
             getIl.Emit(OpCodes.Ret);
             typeBuilder.DefineMethodOverride(generatedGetMethod, getMethod);
 
-            var generatedSetMethod = typeBuilder.DefineMethod(setMethod.Name, MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual, typeof(void), new Type[] { pi.PropertyType });
+            var generatedSetMethod = typeBuilder.DefineMethod(setMethod.Name, MethodAttributes.Public | MethodAttributes.Virtual, typeof(void), new Type[] { pi.PropertyType });
             var setIl = generatedSetMethod.GetILGenerator();
             setIl.Emit(OpCodes.Ldarg_0);
             setIl.Emit(OpCodes.Ldarg_1);
@@ -722,7 +721,7 @@ namespace MongoDB.Emitter {
 
         private void GenerateSimpleProperty(TypeBuilder typeBuilder, PropertyInfo pi, MethodInfo getMethod, MethodInfo setMethod) {
             //Setup the get
-            var generatedGetMethod = typeBuilder.DefineMethod(getMethod.Name, MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual, pi.PropertyType, Type.EmptyTypes);
+            var generatedGetMethod = typeBuilder.DefineMethod(getMethod.Name, MethodAttributes.Public | MethodAttributes.Virtual, pi.PropertyType, Type.EmptyTypes);
             var getIl = generatedGetMethod.GetILGenerator();
             getIl.Emit(OpCodes.Ldarg_0);                        //<this>
             getIl.Emit(OpCodes.Ldarg_0);                        //<this>
@@ -737,7 +736,7 @@ namespace MongoDB.Emitter {
             typeBuilder.DefineMethodOverride(generatedGetMethod, getMethod);
 
             //Setup the set
-            var generatedSetMethod = typeBuilder.DefineMethod(setMethod.Name, MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual, typeof(void), new Type[] { pi.PropertyType });
+            var generatedSetMethod = typeBuilder.DefineMethod(setMethod.Name, MethodAttributes.Public | MethodAttributes.Virtual, typeof(void), new Type[] { pi.PropertyType });
             var setIl = generatedSetMethod.GetILGenerator();
             setIl.Emit(OpCodes.Ldarg_0);                        //<this>
             setIl.Emit(OpCodes.Ldfld, DocumentField);           //<this>._Document
@@ -757,7 +756,7 @@ namespace MongoDB.Emitter {
             var generatedBackingField = typeBuilder.DefineField("_" + pi.Name, pi.PropertyType, FieldAttributes.Private);
 
             //Setup the get
-            var generatedGetMethod = typeBuilder.DefineMethod(getMethod.Name, MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual, pi.PropertyType, Type.EmptyTypes);
+            var generatedGetMethod = typeBuilder.DefineMethod(getMethod.Name, MethodAttributes.Public | MethodAttributes.Virtual, pi.PropertyType, Type.EmptyTypes);
             var typeArg = pi.PropertyType.GetGenericArguments()[0];
             var getIl = generatedGetMethod.GetILGenerator();
             getIl.Emit(OpCodes.Ldarg_0);                        //<this>
@@ -776,7 +775,7 @@ namespace MongoDB.Emitter {
             typeBuilder.DefineMethodOverride(generatedGetMethod, getMethod);
 
             //Setup the set
-            var generatedSetMethod = typeBuilder.DefineMethod(setMethod.Name, MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual, typeof(void), new Type[] { pi.PropertyType });
+            var generatedSetMethod = typeBuilder.DefineMethod(setMethod.Name, MethodAttributes.Public | MethodAttributes.Virtual, typeof(void), new Type[] { pi.PropertyType });
             var setIl = generatedSetMethod.GetILGenerator();
             setIl.Emit(OpCodes.Ldarg_0);                        //<this>
             setIl.Emit(OpCodes.Ldfld, DocumentField);           //<this>._Document
@@ -798,7 +797,7 @@ namespace MongoDB.Emitter {
             var generatedBackingField = typeBuilder.DefineField("_" + pi.Name, pi.PropertyType, FieldAttributes.Private);
 
             //Setup the get
-            var generatedGetMethod = typeBuilder.DefineMethod(getMethod.Name, MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual, pi.PropertyType, Type.EmptyTypes);
+            var generatedGetMethod = typeBuilder.DefineMethod(getMethod.Name, MethodAttributes.Public | MethodAttributes.Virtual, pi.PropertyType, Type.EmptyTypes);
             var getIl = generatedGetMethod.GetILGenerator();
             getIl.Emit(OpCodes.Ldarg_0);                        //<this>
             getIl.Emit(OpCodes.Ldarg_0);                        //<this> <this>
@@ -815,7 +814,7 @@ namespace MongoDB.Emitter {
             typeBuilder.DefineMethodOverride(generatedGetMethod, getMethod);
 
             //Setup the set
-            var generatedSetMethod = typeBuilder.DefineMethod(setMethod.Name, MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual, typeof(void), new Type[] { pi.PropertyType });
+            var generatedSetMethod = typeBuilder.DefineMethod(setMethod.Name, MethodAttributes.Public | MethodAttributes.Virtual, typeof(void), new Type[] { pi.PropertyType });
             var setIl = generatedSetMethod.GetILGenerator();
             setIl.Emit(OpCodes.Ldarg_0);                        //<this>
             setIl.Emit(OpCodes.Ldfld, DocumentField);           //<this>._Document
