@@ -74,12 +74,11 @@ namespace MongoDB.Emitter
 
             // If we are already pointing to the appropriate document we just return it
             if (!object.ReferenceEquals(null, currentDocumentWrapper))
-                if ((object)(currentDocumentWrapper as DocumentWrapper)._Document == document) return currentDocumentWrapper;
+                if ((currentDocumentWrapper as DocumentWrapper)._Document == document) return currentDocumentWrapper;
 
             if (!(document is Document)) throw new InvalidCastException("Can not convert " + propertyName + " to a DocumentWrapper");
 
-            currentDocumentWrapper = WrapperFactory.New<TDocumentWrapper>((Document)document);
-            return currentDocumentWrapper;
+            return WrapperFactory.New<TDocumentWrapper>((Document)document);
         }
 
         protected DictionaryWrapper<T> GetDictionaryWrapper<T>(string propertyName, DictionaryWrapper<T> currentDictionaryWrapper)
@@ -91,12 +90,11 @@ namespace MongoDB.Emitter
 
             // If we are already pointing to the appropriate document we just return it
             if (!object.ReferenceEquals(null, currentDictionaryWrapper))
-                if ((object)currentDictionaryWrapper._Document == document) return currentDictionaryWrapper;
+                if (currentDictionaryWrapper._Document == document) return currentDictionaryWrapper;
 
             if (!(document is Document)) throw new InvalidCastException("Can not convert " + propertyName + " to a DocumentWrapper");
 
-            currentDictionaryWrapper = new DictionaryWrapper<T>((Document)document, WrapperFactory);
-            return currentDictionaryWrapper;
+            return new DictionaryWrapper<T>((Document)document, WrapperFactory);
         }
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace MongoDB.Emitter {
 	using MongoDB.Driver;
 
     public class WrapperFactory {
-        private static int? ImplCtr;
+        private static int ImplCtr;
         private static readonly WrapperFactory _Instance = new WrapperFactory();
 
         private static ModuleBuilder ModuleBuilder;
@@ -418,9 +418,7 @@ namespace MongoDB.Emitter {
             // The static counter gives every factory a distinct assembly and module name. The lock
             // keeps two factories constructed concurrently from receiving the same number.
             lock(typeof(WrapperFactory)) {
-                if (ImplCtr == null) ImplCtr = 0;
-                curImplCtr = ImplCtr.Value;
-                ImplCtr = 1 + ImplCtr.Value;
+                curImplCtr = ImplCtr++;
             }
 
             var domain = Thread.GetDomain();
